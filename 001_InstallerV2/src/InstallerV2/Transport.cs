@@ -18,14 +18,15 @@ namespace MelveVo
  }
  public static class Transport
  {
-  static string endpoint = "192.168.0.167";
+  static readonly string Lan = Environment.GetEnvironmentVariable("IXDALIX_PORTAL_ADDRESS") ?? "192.168.0.167";
+  static string endpoint = Lan;
   public static void ConfigureInternetAllowed(bool allowed)
   {
-   endpoint = "192.168.0.167";
+   endpoint = Lan;
    if (!allowed) return;
    try {
     using(TcpClient tcp=new TcpClient()) using(var t=new System.Threading.Timer(_=>tcp.Close(),null,3500,-1)) {
-     if(!tcp.ConnectAsync("192.168.0.167",443).Wait(1500)) throw new IOException("LAN unavailable");
+     if(!tcp.ConnectAsync(Lan,443).Wait(1500)) throw new IOException("LAN unavailable");
      using(SslStream tls=new SslStream(tcp.GetStream(),false)) {tls.ReadTimeout=1500;tls.WriteTimeout=1500;tls.AuthenticateAsClient("portal.example",null,System.Security.Authentication.SslProtocols.Tls12,true);}
     }
    } catch (IOException) { endpoint=null; } catch (SocketException) { endpoint=null; } catch (System.Security.Authentication.AuthenticationException) { endpoint=null; } catch (AggregateException) { endpoint=null; } catch (ObjectDisposedException) { endpoint=null; }
