@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Security;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace TordaRex.Tests
@@ -49,11 +48,18 @@ namespace TordaRex.Tests
         }
 
         [Fact]
-        public async Task BrokerGuardRefusesASecondBrokerWhileTheFirstHoldsIt()
+        public void BrokerGuardRefusesASecondBrokerWhileTheFirstHoldsIt()
         {
-            using (new TelroNia.UseLease(true))
-                await Assert.ThrowsAsync<TelroNia.UseLeaseBusyException>(() => Task.Run(() => new TelroNia.UseLease(true)));
-            await Task.Run(() => new TelroNia.UseLease(true).Dispose());
+            Func<Exception> second = () =>
+            {
+                Exception refused = null;
+                var broker = new Thread(() => { try { new TelroNia.UseLease(true).Dispose(); } catch (Exception e) { refused = e; } });
+                broker.Start();
+                broker.Join();
+                return refused;
+            };
+            using (new TelroNia.UseLease(true)) Assert.IsType<TelroNia.UseLeaseBusyException>(second());
+            Assert.Null(second());
         }
 
         [Fact]
