@@ -16,7 +16,6 @@ dotnet build stubs/portal/Portal.csproj -nologo -v q
 export IXDALIX_PORTAL_ADDRESS=127.0.0.1
 portal=$(bash stubs/portal/start.sh)
 trap 'kill $portal 2>/dev/null || true' EXIT
-sleep 1
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 set +e
 xvfb-run -a mono "$runner" Tests/bin/Debug/net48/Tests.dll | tee /tmp/tordarex-tests.log

@@ -13,4 +13,10 @@ openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$state/cert.pem")".*
 cert-sync --quiet --user "$state/cert.pem"
 mono "$here/bin/Debug/net48/Portal.exe" "$address" "$state/portal.pfx" >"$state/portal.log" 2>&1 &
-echo $!
+pid=$!
+for _ in $(seq 50); do
+  grep -q listening "$state/portal.log" && break
+  kill -0 "$pid" 2>/dev/null || { cat "$state/portal.log" >&2; exit 1; }
+  sleep 0.2
+done
+echo "$pid"
