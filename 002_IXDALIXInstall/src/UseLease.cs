@@ -56,7 +56,7 @@ namespace TelroNia {
               var answer=new byte[1];int got=await pipe.ReadAsync(answer,0,1).ConfigureAwait(false);
               return got==1&&answer[0]==1;
             });
-            if(!activate.Wait(1500)||!activate.Result)throw new UseLeaseBusyException();
+            if(Task.WaitAny(new Task[]{activate},1500)<0||!activate.GetAwaiter().GetResult())throw new UseLeaseBusyException();
             return pipe;
           }catch(PreviousBrokerStillRunning){pipe.Dispose();Thread.Sleep(40);continue;}
           catch(TimeoutException){pipe.Dispose();}
@@ -103,9 +103,11 @@ namespace TelroNia {
           }
           async Task Accept(){
             while(!stop){
-              var pipe=new NamedPipeServerStream(Pipe,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,16,16,security);
+              NamedPipeServerStream pipe;
+              try{pipe=new NamedPipeServerStream(Pipe,PipeDirection.InOut,4,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,16,16,security);}
+              catch(IOException){await Task.Delay(50).ConfigureAwait(false);continue;}
               lock(sync)pipes.Add(pipe);
-              try{await pipe.WaitForConnectionAsync().ConfigureAwait(false);}catch{pipe.Dispose();break;}
+              try{await pipe.WaitForConnectionAsync().ConfigureAwait(false);}catch{lock(sync)pipes.Remove(pipe);pipe.Dispose();continue;}
               if(stop){pipe.Dispose();break;}
               var serving=Task.Run(()=>Serve(pipe));GC.KeepAlive(serving);
             }

@@ -41,7 +41,7 @@ namespace TordaRex
                     continue;
                 }
                 Uri exactUri = new Uri(System.IO.Path.GetFullPath(exactRaw));
-                System.IO.DriveInfo exactDrive = new System.IO.DriveInfo(
+                System.IO.DriveInfo exactDrive = exactUri.IsUnc ? null : new System.IO.DriveInfo(
                     System.IO.Path.GetPathRoot(exactRaw));
                 if (exactUri.IsUnc || exactDrive.DriveType == System.IO.DriveType.Network) continue;
                 NoLinks(exactRaw);
