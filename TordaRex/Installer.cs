@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using WinIOPath = System.IO.Path;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -34,7 +33,7 @@ namespace TordaRex
         internal InstallWorkflow(string root,Func<CancellationToken,Task<string>> prepare,IInstallStation station,Func<string,string,CancellationToken,Task<bool>> firstStart,Action<string,CancellationToken> cleanup,Func<CancellationToken,Task> retireLegacyShortcut=null)
         {
             if(prepare==null||station==null||firstStart==null||cleanup==null) throw new ArgumentNullException();
-            this.root=WinIOPath.GetFullPath(root);this.prepare=prepare;this.station=station;this.firstStart=firstStart;this.cleanup=cleanup;this.retireLegacyShortcut=retireLegacyShortcut;
+            this.root=Path.GetFullPath(root);this.prepare=prepare;this.station=station;this.firstStart=firstStart;this.cleanup=cleanup;this.retireLegacyShortcut=retireLegacyShortcut;
         }
         internal async Task<InstallOutcome> Run(CancellationToken cancel)
         {
@@ -43,11 +42,11 @@ namespace TordaRex
             try
             {
                 cancel.ThrowIfCancellationRequested();PrivateInstallDirectory.Ensure(root);
-                var lockPath=WinIOPath.Combine(root,"install-workflow.lock");
+                var lockPath=Path.Combine(root,"install-workflow.lock");
                 if(Directory.Exists(lockPath)||(File.Exists(lockPath)&&(File.GetAttributes(lockPath)&FileAttributes.ReparsePoint)!=0)) throw new SecurityException("Invalid workflow lock");
                 guard=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
                 var dir=await prepare(cancel).ConfigureAwait(false);cancel.ThrowIfCancellationRequested();
-                if(string.IsNullOrWhiteSpace(dir)||!Version.TryParse(WinIOPath.GetFileName(dir),out var version)||version.Build<0||!string.Equals(WinIOPath.GetFullPath(dir),WinIOPath.Combine(root,"versions",version.ToString()),StringComparison.OrdinalIgnoreCase)) throw new SecurityException("Prepared version outside installation");
+                if(string.IsNullOrWhiteSpace(dir)||!Version.TryParse(Path.GetFileName(dir),out var version)||version.Build<0||!string.Equals(Path.GetFullPath(dir),Path.Combine(root,"versions",version.ToString()),StringComparison.OrdinalIgnoreCase)) throw new SecurityException("Prepared version outside installation");
                 var record=InstallWorkflowRecord.Read(root);if(record!=null&&record.Version>version) throw new SecurityException("Workflow downgrade");
                 if(record==null) record=new InstallWorkflowRecord{Version=version,OperationId=Guid.NewGuid().ToString("N"),Phase="prepared"};
                 record.Version=version;record.Save(root,cancel);
@@ -91,7 +90,7 @@ namespace TordaRex
     {
         internal Version Version;internal string OperationId;internal string Phase;
         static readonly string[] Phases={"prepared","configuration-submitted","administrator-required","pending-approval","first-start-required","complete"};
-        static string At(string root){PrivateInstallDirectory.Ensure(root);var p=WinIOPath.Combine(root,"install-workflow.json");if(Directory.Exists(p)||(File.Exists(p)&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)) throw new SecurityException("Invalid workflow record path");return p;}
+        static string At(string root){PrivateInstallDirectory.Ensure(root);var p=Path.Combine(root,"install-workflow.json");if(Directory.Exists(p)||(File.Exists(p)&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)) throw new SecurityException("Invalid workflow record path");return p;}
         internal static InstallWorkflowRecord Read(string root)
         {
             var p=At(root);if(!File.Exists(p)) return null;
