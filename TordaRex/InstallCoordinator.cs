@@ -60,7 +60,7 @@ namespace TordaRex
             InstallProgress.CompletedStage(root, version, "shortcut", cancel);
             if (checkpoint != null) checkpoint("shortcut");
             cancel.ThrowIfCancellationRequested();
-            UserUninstallRegistry.Register(root, Version.Parse(Path.GetFileName(directory)), registry);
+            UserUninstallRegistry.Register(root, version, registry);
             InstallProgress.CompletedStage(root, version, "registered", cancel);
             if (checkpoint != null) checkpoint("registration");
             InstallProgress.CompletedStage(root, version, "complete", cancel);
@@ -107,9 +107,9 @@ namespace TordaRex
             Version installed = VersionActivation.CurrentVersion(root);
             if (installed != null && installed > release.Version)
                 throw new SecurityException("Server release is older than installed version");
-            string state = await PackageDownload.FetchUsing(release, cache, handler,
+            string archive = await PackageDownload.FetchUsing(release, cache, handler,
                 cancel).ConfigureAwait(false);
-            string archive;
+            string directory;
             try
             {
                 Dictionary<string, string> reusable = null;
@@ -123,22 +123,22 @@ namespace TordaRex
                             Path.Combine(versions, installed.ToString()), prior.Files(),
                             release.Files());
                 }
-                archive = PrepareOrReuse(release, state, versions, cancel, reusable);
+                directory = PrepareOrReuse(release, archive, versions, cancel, reusable);
             }
             finally
             {
-                File.Delete(state);
+                File.Delete(archive);
             }
             if (installed != null && installed == release.Version)
             {
                 // Exact equality uses the prepared directory directly instead of activating it.
-                if (!checks.Verify(archive, cancel))
+                if (!checks.Verify(directory, cancel))
                     throw new SecurityException("Installed version verification failed");
-                if (!checks.Probe(archive, release.Version, cancel))
+                if (!checks.Probe(directory, release.Version, cancel))
                     throw new IOException("Installed version check failed");
-                RecordPrepared(root, archive, cancel);
+                RecordPrepared(root, directory, cancel);
                 InstallProgress.Begin(root, release.Version, cancel);
-                return archive;
+                return directory;
             }
             VersionActivation.Activate(root, release,
                 delegate(string dir) { return checks.Verify(dir, cancel); },
@@ -148,7 +148,7 @@ namespace TordaRex
                     return true;
                 }, cancel);
             InstallProgress.Begin(root, release.Version, cancel);
-            return archive;
+            return directory;
         }
 
         private static void RecordPrepared(string root, string directory,
@@ -156,7 +156,7 @@ namespace TordaRex
         {
             // Version directories are flat. Exact relative identities are recorded for every
             // file without copying package bytes.
-            var identities = new System.Collections.Generic.List<string>();
+            var identities = new List<string>();
             string version = Path.GetFileName(directory);
             foreach (string file in Directory.GetFileSystemEntries(directory))
             {
@@ -172,7 +172,7 @@ namespace TordaRex
 
         internal static string PrepareOrReuse(ReleaseManifest release, string archive,
             string versions, CancellationToken cancel,
-            System.Collections.Generic.Dictionary<string, string> reusable = null)
+            Dictionary<string, string> reusable = null)
         {
             string destination = Path.Combine(versions, release.Version.ToString());
             if (!Directory.Exists(destination))
@@ -213,10 +213,10 @@ namespace TordaRex
             }
         }
 
-        private static System.Collections.Generic.Dictionary<string, string> FlatHashes(
+        private static Dictionary<string, string> FlatHashes(
             string directory, CancellationToken cancel)
         {
-            var result = new System.Collections.Generic.Dictionary<string, string>(
+            var result = new Dictionary<string, string>(
                 StringComparer.OrdinalIgnoreCase);
             foreach (string file in Directory.GetFileSystemEntries(directory))
             {
