@@ -17,7 +17,6 @@ using System.Web.Script.Serialization;
 namespace TordaRex {
     internal sealed class InstallWindow : Form {
         private const string CloseIxdalix="Zamknij otwarte okna IXDALIX, również okno z linkiem do aktualizacji. Instalacja rozpocznie się automatycznie po ich zamknięciu.";
-        private const string ReleasePublicKey="<RSAKeyValue><Modulus>wpR2Z5hwt0vSP9l+fwyit+FLEGeaxxreIpOPbPt+BKUwsjBvnXoRawC1raAtxytdlpmfU2uXN5375T4itlplP6x60uu/BFLb01H1QGaqWv5HObNliSlvrSuo0NRFwAeJjQ+8hZLP1BQwC87KJ6rxgnkLOKJDkVMkr81vwk9F6MfbcNVcpJy0nJ36uPkJ7WT2vVG5MOUeWxTNRgHDKaB0Vf788p+xF53hXcUzlCHKefDsD0O/3OQMiMtJR8LIuGA93AF2sgxBeOIi+KJpqFsBvkENsUun88RWesYCqZHrfgtkQTBGLD2i/5hQSkxpRiLlRD2Mp/Ck141/tOQcIYbGB4TTKD+zYO9T09ePalfxJ1nYaL8RVjK+5+QT1a2+YxtIwg+uFA1krSFEhcPINUUq05reV+fjMCdzi5SvrfqTN3ksXRIV24cys328KkK+qQWpS3jEqZv/d1d3p9+ICJy+TRdgYW7sybtQUou90HS/5dX8cwf7MWORZNMzCwi/Xre9</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         private readonly Label status=new Label();
         private readonly Button install=new Button();
         private readonly Button close=new Button();
@@ -46,12 +45,12 @@ namespace TordaRex {
         private static async Task<InstallOutcome> RunInstallation(CancellationToken token){
             await InstallerPublisherTrust.Ensure(token);
             var checks=new InstallChecks(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers(),EmbeddedReleaseTrust.Content())
-                .WithReleaseTrust(PrivateInstallDirectory.DefaultRoot,ReleasePublicKey);
-            Func<CancellationToken,Task<string>> prepare=t=>InstallCoordinator.PrepareAndActivate(PrivateInstallDirectory.DefaultRoot,ReleasePublicKey,checks,t);
-            MachineInstallStation station=new MachineInstallStation(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers()["TordaRex.exe"],t=>InstallFirstLaunch.RuntimeReady(PrivateInstallDirectory.DefaultRoot,ReleasePublicKey,checks,t));
-            station.StartRdpAddress=null;
+                .WithReleaseTrust(PrivateInstallDirectory.DefaultRoot,EmbeddedReleaseTrust.ManifestKey);
+            Func<CancellationToken,Task<string>> prepare=t=>InstallCoordinator.PrepareAndActivate(PrivateInstallDirectory.DefaultRoot,EmbeddedReleaseTrust.ManifestKey,checks,t);
+            MachineInstallStation station=new MachineInstallStation(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers()["TordaRex.exe"],t=>InstallFirstLaunch.RuntimeReady(PrivateInstallDirectory.DefaultRoot,EmbeddedReleaseTrust.ManifestKey,checks,t));
+            station.StartRdpAddress=EmbeddedReleaseTrust.StartVpnAddress;
             Func<string,string,CancellationToken,Task<bool>> firstStart=(directory,identity,t)=>InstallFirstLaunch.Run(
-                PrivateInstallDirectory.DefaultRoot,directory,identity,ReleasePublicKey,checks,t);
+                PrivateInstallDirectory.DefaultRoot,directory,identity,EmbeddedReleaseTrust.ManifestKey,checks,t);
             Action<string,CancellationToken> createMaintenance=(directory,t)=>BootstrapRetirement.Schedule(PrivateInstallDirectory.DefaultRoot,Application.ExecutablePath,
                 Path.Combine(PrivateInstallDirectory.DefaultRoot,"Maintenance","TordaRex-Uninstall.exe"),p=>checks.VerifyMaintenance(p,t),t);
             return await new InstallWorkflow(PrivateInstallDirectory.DefaultRoot,prepare,station,firstStart,createMaintenance,t=>LegacyMachineShortcut.RetireAfterAdmission(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers()["TordaRex.exe"],t)).Run(token);
@@ -69,7 +68,7 @@ namespace TordaRex {
                 }
                 linkPrompt=false;
                 cancel.Token.ThrowIfCancellationRequested();status.Text="Pobieranie i sprawdzanie zatwierdzonej wersji…";
-                InstallOutcome outcome=await operation(cancel.Token);var result=outcome;string prepared=result==null?null:result.Directory;
+                InstallOutcome outcome=await operation(cancel.Token);string prepared=outcome==null?null:outcome.Directory;
                 cancel.Token.ThrowIfCancellationRequested();
                 if(string.IsNullOrWhiteSpace(prepared))throw new InvalidOperationException("Prepared directory missing");
                 ResultCode=3;install.Text="Dokończ konfigurację";
