@@ -24,7 +24,7 @@ namespace TordaRex {
    if(!MachineSetupStorage.ValidId(operationId))return 2;
    if(!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))return 5;
    string directory=null;var files=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-   bool runBegan=true;
+   bool cleanupSafe=true;
    bool verified=false;
    try{
     string path=Assembly.GetExecutingAssembly().Location;
@@ -61,16 +61,16 @@ namespace TordaRex {
      Environment.SetEnvironmentVariable("ProgramFiles",Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
      Environment.SetEnvironmentVariable("SystemRoot",Environment.GetFolderPath(Environment.SpecialFolder.Windows));
      Environment.SetEnvironmentVariable("WINDIR",Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-     runBegan=false;
+     cleanupSafe=false;
      int result;
      try {
       result=BoundedProcess.RunDeviceSetup(powershell,new[]{"-NoProfile","-NonInteractive","-STA","-ExecutionPolicy","RemoteSigned","-File",Path.Combine(directory,"Install-IXDALIX-Machine.ps1"),"-DeviceConfigurationOnly"},timeout.Token);
-      runBegan=true;
+      cleanupSafe=true;
      } catch (OperationCanceledException) {
-      runBegan=true;
+      cleanupSafe=true;
       throw;
      } catch (TimeoutException) {
-      runBegan=true;
+      cleanupSafe=true;
       throw;
      }
      Cleanup(directory,files);
@@ -81,7 +81,7 @@ namespace TordaRex {
      MachineSetupStorage.WriteReceipt(operationId,"ready");return 0;
      }
     }
-   }catch{if(!verified)return 4;try{if(runBegan&&directory!=null)Cleanup(directory,files);}catch{}try{MachineSetupStorage.WriteReceipt(operationId,"review");}catch{}return 1;}
+   }catch{if(!verified)return 4;try{if(cleanupSafe&&directory!=null)Cleanup(directory,files);}catch{}try{MachineSetupStorage.WriteReceipt(operationId,"review");}catch{}return 1;}
   }
   private static void Cleanup(string directory,IDictionary<string,string> files){
    string scope=Path.GetFullPath(MachineSetupStorage.Root)+Path.DirectorySeparatorChar;
@@ -98,7 +98,7 @@ namespace TordaRex {
   private readonly AnonymousPipeServerStream pipe=new AnonymousPipeServerStream(PipeDirection.In,HandleInheritability.Inheritable);bool started;
   internal sealed class Request{internal string Handle;internal Version Version;internal string Identity;}
   internal static bool Parse(string[] args,out Request request){request=null;if(args.Length==0)return true;ulong handle;Version version;
-   if(args.Length!=4||args[0]!="--install-first-start"||!UInt64.TryParse(args[1],System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out handle)||handle==0||handle>9223372036854775807UL||!Version.TryParse(args[2],out version)||version.Build<0||version.ToString()!=args[2]||!Regex.IsMatch(args[3],@"\A[0-9a-f]{64}\z"))return false;
+   if(args.Length!=4||args[0]!="--install-first-start"||!UInt64.TryParse(args[1],System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out handle)||handle==0||handle>long.MaxValue||!Version.TryParse(args[2],out version)||version.Build<0||version.ToString()!=args[2]||!Regex.IsMatch(args[3],@"\A[0-9a-f]{64}\z"))return false;
    request=new Request{Handle=args[1],Version=version,Identity=args[3]};return true;}
   internal System.Diagnostics.Process Start(string executable,string directory,Version version,string identity){
    if(started)throw new InvalidOperationException("First-start channel is single-use");
