@@ -67,15 +67,15 @@ namespace TordaRex
             string path,
             bool directory)
         {
-            uint deleteAccess = (uint)0x00010000;
+            uint deleteAccess = 0x00010000;
             Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                 CreateFile(
                     path,
-                    directory ? (uint)0x80 : (deleteAccess | (uint)0x80000000),
-                    directory ? (uint)0x00000003 : (uint)0x00000001,
+                    directory ? 0x80 : (deleteAccess | 0x80000000),
+                    directory ? 0x00000003u : 0x00000001u,
                     IntPtr.Zero,
                     3,
-                    (uint)0x00200000 | (directory ? (uint)0x02000000 : 0),
+                    0x00200000u | (directory ? 0x02000000u : 0),
                     IntPtr.Zero);
             if (handle.IsInvalid)
             {
