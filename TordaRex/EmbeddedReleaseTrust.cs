@@ -33,20 +33,20 @@ namespace TordaRex
             System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
             int seenCount = 0;
             string baseName = System.IO.Path.GetFileNameWithoutExtension(bootstrap);
-            foreach (string exactRaw in directories)
+            foreach (string directory in directories)
             {
-                if (string.IsNullOrEmpty(exactRaw) || !System.IO.Directory.Exists(exactRaw) ||
-                    !seen.Add(System.IO.Path.GetFullPath(exactRaw)))
+                if (string.IsNullOrEmpty(directory) || !System.IO.Directory.Exists(directory) ||
+                    !seen.Add(System.IO.Path.GetFullPath(directory)))
                 {
                     continue;
                 }
-                Uri exactUri = new Uri(System.IO.Path.GetFullPath(exactRaw));
-                System.IO.DriveInfo exactDrive = exactUri.IsUnc ? null : new System.IO.DriveInfo(
-                    System.IO.Path.GetPathRoot(exactRaw));
-                if (exactUri.IsUnc || exactDrive.DriveType == System.IO.DriveType.Network) continue;
-                NoLinks(exactRaw);
+                Uri directoryUri = new Uri(System.IO.Path.GetFullPath(directory));
+                System.IO.DriveInfo drive = directoryUri.IsUnc ? null : new System.IO.DriveInfo(
+                    System.IO.Path.GetPathRoot(directory));
+                if (directoryUri.IsUnc || drive.DriveType == System.IO.DriveType.Network) continue;
+                NoLinks(directory);
                 foreach (string candidate in System.IO.Directory.EnumerateFiles(
-                    exactRaw, baseName + "*.zip", System.IO.SearchOption.TopDirectoryOnly))
+                    directory, baseName + "*.zip", System.IO.SearchOption.TopDirectoryOnly))
                 {
                     if (++seenCount > 20 || clock.ElapsedMilliseconds > 10000)
                         return new Dictionary<string, string>();

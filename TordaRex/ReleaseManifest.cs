@@ -388,15 +388,15 @@ namespace TordaRex {
             new UTF8Encoding(false, true), false)) {
           JavaScriptSerializer s = new JavaScriptSerializer {
               MaxJsonLength = 1600000, RecursionLimit = 8 };
-          Dictionary<string, object> root2 =
+          Dictionary<string, object> record =
               s.DeserializeObject(reader.ReadToEnd())
               as Dictionary<string, object>;
-          if (root2 == null || root2.Count != 2 || !root2.ContainsKey(
-              "format") || !Equals(root2["format"],
-              "tordarex-trust/1") || !root2.ContainsKey("envelopes"))
+          if (record == null || record.Count != 2 || !record.ContainsKey(
+              "format") || !Equals(record["format"],
+              "tordarex-trust/1") || !record.ContainsKey("envelopes"))
             throw new
               System.Security.SecurityException("Invalid trust record");
-          object[] values = root2["envelopes"] as object[];
+          object[] values = record["envelopes"] as object[];
           if (values == null || values.Length == 0 || values.Length > 64) throw new
               System.Security.SecurityException(
                   "Invalid trust evidence count");
