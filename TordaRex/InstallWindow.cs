@@ -51,9 +51,9 @@ namespace TordaRex {
             station.StartRdpAddress=EmbeddedReleaseTrust.StartVpnAddress;
             Func<string,string,CancellationToken,Task<bool>> firstStart=(directory,identity,t)=>InstallFirstLaunch.Run(
                 PrivateInstallDirectory.DefaultRoot,directory,identity,EmbeddedReleaseTrust.ManifestKey,checks,t);
-            Action<string,CancellationToken> createMaintenance=(directory,t)=>BootstrapRetirement.Schedule(PrivateInstallDirectory.DefaultRoot,Application.ExecutablePath,
+            Action<string,CancellationToken> retireBootstrap=(directory,t)=>BootstrapRetirement.Schedule(PrivateInstallDirectory.DefaultRoot,Application.ExecutablePath,
                 Path.Combine(PrivateInstallDirectory.DefaultRoot,"Maintenance","TordaRex-Uninstall.exe"),p=>checks.VerifyMaintenance(p,t),t);
-            return await new InstallWorkflow(PrivateInstallDirectory.DefaultRoot,prepare,station,firstStart,createMaintenance,t=>LegacyMachineShortcut.RetireAfterAdmission(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers()["TordaRex.exe"],t)).Run(token);
+            return await new InstallWorkflow(PrivateInstallDirectory.DefaultRoot,prepare,station,firstStart,retireBootstrap,t=>LegacyMachineShortcut.RetireAfterAdmission(Application.ExecutablePath,EmbeddedReleaseTrust.Publishers()["TordaRex.exe"],t)).Run(token);
         }
         private static void ReportError(Exception error) {
             string root=PrivateInstallDirectory.DefaultRoot;PrivateInstallDirectory.Ensure(root);File.WriteAllText(Path.Combine(root,"install-last-error.txt"),DateTime.UtcNow.ToString("o")+"\r\n"+error.GetType().Name);
