@@ -35,7 +35,7 @@ namespace TordaRex {
     }
   }
   internal sealed class WindowsUserUninstallRegistry : IUserUninstallRegistry {
-    public System.Collections.Generic.IDictionary<string,object> Read() {
+    public IDictionary<string,object> Read() {
       using(var k=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UserUninstallRegistration.Key,false)) {
         if(k==null) return null; if(k.SubKeyCount!=0||k.ValueCount>16) throw new SecurityException("Unrecognized uninstall key"); var r=new Dictionary<string,object>(StringComparer.OrdinalIgnoreCase); foreach(string name in k.GetValueNames()) { var kind=k.GetValueKind(name); if(kind!=Microsoft.Win32.RegistryValueKind.String&&kind!=Microsoft.Win32.RegistryValueKind.DWord) throw new SecurityException("Unrecognized uninstall value type"); r.Add(name,k.GetValue(name,null,Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames)); } return r;
       }
