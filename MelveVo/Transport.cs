@@ -76,7 +76,7 @@ namespace ZenmeNex {
   [DllImport("dnsapi.dll",CharSet=CharSet.Unicode,SetLastError=false)] static extern int DnsQuery_W(string name,ushort type,uint options,IntPtr extra,out IntPtr records,IntPtr reserved);
   [DllImport("dnsapi.dll",CharSet=CharSet.Unicode,SetLastError=false)] static extern void DnsRecordListFree(IntPtr records,int freeType);
   internal static bool IsPublicIpv4(System.Net.IPAddress address) {
-   if(address==null || address.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork) return false;
+   if(address==null || address.AddressFamily!=AddressFamily.InterNetwork) return false;
    byte[] b=address.GetAddressBytes();
    return !(b[0]==0 || b[0]==10 || b[0]==127 || b[0]>=224 || (b[0]==100 && b[1]>=64 && b[1]<=127) || (b[0]==169 && b[1]==254) || (b[0]==172 && b[1]>=16 && b[1]<=31) || (b[0]==192 && b[1]==168) || (b[0]==198 && (b[1]==18||b[1]==19)) || (b[0]==192 && b[1]==0 && b[2]==0) || (b[0]==192 && b[1]==0 && b[2]==2) || (b[0]==198 && b[1]==51 && b[2]==100) || (b[0]==203 && b[1]==0 && b[2]==113));
   }

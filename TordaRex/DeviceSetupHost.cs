@@ -109,8 +109,8 @@ namespace TordaRex {
    try{if(!child.Start())throw new IOException("First launch failed");pipe.DisposeLocalCopyOfClientHandle();return child;}
    catch{child.Dispose();throw;}
   }
-  private static void Observe(System.Threading.Tasks.Task<int> task){task.ContinueWith(delegate(System.Threading.Tasks.Task<int> t){System.AggregateException ignored=t.Exception;},System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);}
-  internal async System.Threading.Tasks.Task<bool> Wait(System.Diagnostics.Process child,System.Threading.CancellationToken cancel,int milliseconds=120000){
+  private static void Observe(System.Threading.Tasks.Task<int> task){task.ContinueWith(delegate(System.Threading.Tasks.Task<int> t){AggregateException ignored=t.Exception;},System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);}
+  internal async System.Threading.Tasks.Task<bool> Wait(System.Diagnostics.Process child,CancellationToken cancel,int milliseconds=120000){
    if(!started||child==null)throw new InvalidOperationException("No first-start child");
    if(milliseconds<1||milliseconds>120000)throw new ArgumentOutOfRangeException("milliseconds");
    var read=System.Threading.Tasks.Task.Run(()=>pipe.ReadByte());Observe(read);var timer=System.Diagnostics.Stopwatch.StartNew();

@@ -47,7 +47,7 @@ namespace TordaRex
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint GetFinalPathNameByHandle(
             Microsoft.Win32.SafeHandles.SafeFileHandle handle,
-            System.Text.StringBuilder path,
+            StringBuilder path,
             uint size,
             uint flags);
 
@@ -100,7 +100,7 @@ namespace TordaRex
                     throw new SecurityException("Linked or unexpected removal object");
                 }
 
-                var finalPath = new System.Text.StringBuilder(32768);
+                var finalPath = new StringBuilder(32768);
                 uint result = GetFinalPathNameByHandle(handle, finalPath, (uint)finalPath.Capacity, 0);
                 if (result == 0 || result >= finalPath.Capacity)
                 {

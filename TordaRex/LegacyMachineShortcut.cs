@@ -236,7 +236,7 @@ namespace TordaRex {
                     store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
                     foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 certificate in store.Certificates)
                         using (certificate)
-                        using (System.Security.Cryptography.SHA256 hash = System.Security.Cryptography.SHA256.Create())
+                        using (SHA256 hash = SHA256.Create())
                             if (BitConverter.ToString(hash.ComputeHash(certificate.RawData)).Replace("-", "").ToLowerInvariant() == identity &&
                                 certificate.HasPrivateKey) {
                                 count++;
@@ -259,7 +259,7 @@ namespace TordaRex {
                 return new StationStatus(StationState.ReconciliationRequired, null);
             return new StationStatus(StationState.Missing, null);
         }
-        private static System.Threading.EventWaitHandle CreateStop(string id) {
+        private static EventWaitHandle CreateStop(string id) {
             System.Security.AccessControl.EventWaitHandleSecurity security =
                 new System.Security.AccessControl.EventWaitHandleSecurity();
             security.SetAccessRuleProtection(true, false);
@@ -273,7 +273,7 @@ namespace TordaRex {
                     allowedSid, System.Security.AccessControl.EventWaitHandleRights.FullControl,
                     System.Security.AccessControl.AccessControlType.Allow));
             bool created;
-            return new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset,
+            return new EventWaitHandle(false, EventResetMode.ManualReset,
                 "Local\\TordaRex-Setup-Cancel-" + id, out created, security);
         }
         public Task<StationStatus> Configure(string operationId, CancellationToken cancel) {
@@ -282,7 +282,7 @@ namespace TordaRex {
                 cancel.ThrowIfCancellationRequested();
                 using (new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                     if (!Trusted(cancel)) return new StationStatus(StationState.Unavailable, null);
-                    System.Threading.EventWaitHandle stop = CreateStop(operationId);
+                    EventWaitHandle stop = CreateStop(operationId);
                     try {
                         stop.Reset();
                         System.Diagnostics.Process process;
@@ -318,7 +318,7 @@ namespace TordaRex {
             }, cancel);
         }
     }
-    internal sealed class CertificateRenewalException : System.IO.IOException {
+    internal sealed class CertificateRenewalException : IOException {
         internal CertificateRenewalException(string message) : base(message) {}
     }
 }
