@@ -66,7 +66,7 @@ namespace TelroNia {
           }catch{pipe.Dispose();throw;}
           if(!launched){
             var info=new ProcessStartInfo(exe,"--runtime-lease"){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=dir};
-            using(var spawned=Process.Start(info)){}
+            using(Process.Start(info)){}
             launched=true;
           }
           Thread.Sleep(40);
