@@ -56,7 +56,7 @@ namespace TordaRex {
       }
      string system=Environment.GetFolderPath(Environment.SpecialFolder.System);string powershell=Path.Combine(system,@"WindowsPowerShell\v1.0\powershell.exe");
      Environment.SetEnvironmentVariable("PSModulePath",Path.Combine(Path.GetDirectoryName(powershell),"Modules"));
-     Environment.SetEnvironmentVariable("PATH",Environment.GetFolderPath(Environment.SpecialFolder.System)+";"+Environment.GetFolderPath(Environment.SpecialFolder.Windows)+";"+Path.GetDirectoryName(powershell));
+     Environment.SetEnvironmentVariable("PATH",system+";"+Environment.GetFolderPath(Environment.SpecialFolder.Windows)+";"+Path.GetDirectoryName(powershell));
      Environment.SetEnvironmentVariable("ProgramData",Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
      Environment.SetEnvironmentVariable("ProgramFiles",Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
      Environment.SetEnvironmentVariable("SystemRoot",Environment.GetFolderPath(Environment.SpecialFolder.Windows));
